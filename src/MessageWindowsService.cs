@@ -32,7 +32,14 @@ namespace torneTec.Common.MessageHandler
         InitChannels();
 
         // request additional time for initialization.
-        RequestAdditionalTime(5000);
+        try
+        {
+          RequestAdditionalTime(5000);
+        }
+        catch (NotImplementedException)
+        {
+          // Mono's ServiceBase doesn't implement it: go on without
+        }
 
         // Creation of a MessageService object
         MessageServiceRemoteSettings remoteSettings = new MessageServiceRemoteSettings();
@@ -124,12 +131,13 @@ namespace torneTec.Common.MessageHandler
       properties["impersonationLevel"] = "Identify";
       properties["exclusiveAddressUse"] = "false";
       this.serverChannel = new IpcServerChannel(properties, serverProvider);
-      ChannelServices.RegisterChannel(this.serverChannel, true);
+      ChannelServices.RegisterChannel(this.serverChannel, this.serverChannel is ISecurableChannel);
 
       Dictionary<string, string> clientProperties = new Dictionary<string, string>();
       clientProperties["impersonationLevel"] = "Identify";
+      clientProperties["name"] = "ipc client";
       this.clientChannel = new IpcClientChannel(clientProperties, null);
-      ChannelServices.RegisterChannel(this.clientChannel, true);
+      ChannelServices.RegisterChannel(this.clientChannel, this.clientChannel is ISecurableChannel);
     }
 
     protected override void OnStop()
