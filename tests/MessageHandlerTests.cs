@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.Threading;
+using Microsoft.Win32;
+using torneTec.Common.MessageHandler;
+using Xunit;
+
+public class MessageHandlerTests
+{
+  private const string Url = "ipc://torneTecMessageHandler/";
+  private const string LoggerKey = @"CLSID\{1ACF15AC-0E2F-11D1-888F-0060977727C5}";
+  private static readonly string ExePath = typeof(MessageService).Assembly.Location;
+
+  static MessageHandlerTests()
+  {
+    ChannelServices.RegisterChannel(new IpcClientChannel(), false);
+  }
+
+  private static string NewFolder()
+  {
+    return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+  }
+
+  private static string WriteConfig(string folder, string settings)
+  {
+    string configFile = Path.Combine(folder, "MessageHandler.exe.config");
+    File.WriteAllText(configFile, "<configuration><appSettings>" + settings + "</appSettings></configuration>");
+    return configFile;
+  }
+
+  // MessageHandler.exe under mono-service in a fresh folder that is its application base and LogFilePath
+  private static Process StartService(out string folder, string compatibleLoggerVersion = "1.0")
+  {
+    folder = NewFolder();
+    File.Copy(ExePath, Path.Combine(folder, "MessageHandler.exe"));
+    WriteConfig(folder, "<add key='LogFilePath' value='" + folder + "'/><add key='Debug' value='true'/>" +
+      "<add key='CompatibleLoggerVersion' value='" + compatibleLoggerVersion + "'/><add key='NewDefaultLogFile' value='NewDefault'/>");
+    ProcessStartInfo start = new ProcessStartInfo("mono-service",
+      string.Format("--no-daemon -d:{0} -l:{0}/service.lock MessageHandler.exe", folder)) { UseShellExecute = false };
+    start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(folder, "eventlog");
+    return Process.Start(start);
+  }
+
+  private static T Client<T>(string name)
+  {
+    return (T)Activator.GetObject(typeof(T), Url + name);
+  }
+
+  // waits until the running service answers and reads its serializer across the channel
+  private static MessageSerializer Connect()
+  {
+    for (int attempt = 0; ; attempt++)
+    {
+      try
+      {
+        return Client<MessageService>("MessageService").MessageSerializer;
+      }
+      catch (Exception) when (attempt < 100)
+      {
+        Thread.Sleep(100);
+      }
+    }
+  }
+
+  private static void Stop(Process service)
+  {
+    Process.Start("kill", service.Id.ToString()).WaitForExit();
+    Assert.True(service.WaitForExit(20000));
+  }
+
+  private static string Log(string folder, string file)
+  {
+    return File.ReadAllText(Path.Combine(folder, file));
+  }
+
+  [Fact]
+  public void ServiceStartsPublishesBothObjectsAndStops()
+  {
+    string folder;
+    Process service = StartService(out folder);
+    try
+    {
+      Assert.True(RemotingServices.IsTransparentProxy(Connect()));
+      Assert.Equal(typeof(MessageSerializer).FullName, Client<MessageSerializer>("Serializer").ToString());
+    }
+    finally
+    {
+      Stop(service);
+    }
+    Assert.Contains("MessageService_Startup: Configuration data taken from " + Path.Combine(folder, "MessageHandler.exe.config") +
+      "; Loading succeeded: True; All set: True", Log(folder, "MessageHandler.log"));
+    Assert.Contains("MessageService: MessageService initialized", Log(folder, "torneTec.log"));
+    Assert.ThrowsAny<Exception>(() => Client<MessageService>("MessageService").MessageSerializer);
+  }
+}
