@@ -96,4 +96,116 @@ public class MessageHandlerTests
     Assert.Contains("MessageService: MessageService initialized", Log(folder, "torneTec.log"));
     Assert.ThrowsAny<Exception>(() => Client<MessageService>("MessageService").MessageSerializer);
   }
+
+  private static void AssertLoggerCheck(string compatibleLoggerVersion, string concurrentLog, params string[] traces)
+  {
+    string folder;
+    Process service = StartService(out folder, compatibleLoggerVersion);
+    try
+    {
+      Connect();
+    }
+    finally
+    {
+      Stop(service);
+    }
+    foreach (string trace in traces)
+    {
+      Assert.Contains(trace, Log(folder, "MessageHandler.log"));
+    }
+    Assert.Contains("MessageService initialized", Log(folder, concurrentLog));
+  }
+
+  [Fact]
+  public void LoggerCheckPicksTheConcurrentLogFile()
+  {
+    string logger = typeof(MessageHandlerTests).Assembly.Location;
+    string loggerVersion = FileVersionInfo.GetVersionInfo(logger).FileVersion;
+    AssertLoggerCheck("99.0", "torneTec.log", "No logger version installed/found");
+    try
+    {
+      using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(LoggerKey + @"\LocalServer32"))
+      {
+        key.SetValue("", logger);
+      }
+      AssertLoggerCheck("99.0", "NewDefault.log",
+        "Installed concurrent Logger (path: " + logger + "), (version: " + loggerVersion + ")",
+        "Incompatible logger version found. Use of new default logfile: NewDefault");
+      AssertLoggerCheck(loggerVersion, "torneTec.log", "Installed concurrent Logger (path: " + logger);
+    }
+    finally
+    {
+      Registry.ClassesRoot.DeleteSubKeyTree(LoggerKey);
+    }
+  }
+
+  [Fact]
+  public void FailedStartIsLoggedAndTheRunningServiceStillAnswers()
+  {
+    Directory.CreateDirectory(MessageServiceRemoteSettings.DefaultLogFilePath);
+    string startLog = Path.Combine(MessageServiceRemoteSettings.DefaultLogFilePath, "MessageHandler.log");
+    int logged = File.Exists(startLog) ? File.ReadAllText(startLog).Length : 0;
+    string first, second;
+    Process service = StartService(out first);
+    try
+    {
+      Connect();
+      Assert.True(StartService(out second).WaitForExit(20000));
+      Assert.Contains("Error while starting torneTec MessageService", File.ReadAllText(startLog).Substring(logged));
+      Assert.Contains("Error while starting torneTec MessageService", File.ReadAllText(
+        Directory.GetFiles(Path.Combine(second, "eventlog"), "*.log", SearchOption.AllDirectories)[0]));
+      Assert.Contains("Unexpected service termination", Log(second, "MessageHandler.log"));
+      Connect();
+    }
+    finally
+    {
+      Stop(service);
+    }
+  }
+
+  // the settings as OnStart creates them, in an application domain that reads the given configuration file
+  private static MessageServiceRemoteSettings LoadSettings(string configFile)
+  {
+    AppDomain domain = AppDomain.CreateDomain("settings", null,
+      new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(ExePath), ConfigurationFile = configFile });
+    try
+    {
+      return (MessageServiceRemoteSettings)domain.CreateInstanceAndUnwrap(
+        typeof(MessageServiceRemoteSettings).Assembly.FullName, typeof(MessageServiceRemoteSettings).FullName);
+    }
+    finally
+    {
+      AppDomain.Unload(domain);
+    }
+  }
+
+  [Fact]
+  public void SettingsKeepTheirDefaultsWhereTheConfigurationIsSilent()
+  {
+    string folder = NewFolder();
+    MessageServiceRemoteSettings missing = LoadSettings(Path.Combine(folder, "missing.config"));
+    Assert.False(missing.ConfigLoaded.Loaded);
+    Assert.Equal(MessageServiceRemoteSettings.DefaultLogFilePath, missing.LogFilePath);
+
+    MessageServiceRemoteSettings partial = LoadSettings(WriteConfig(folder,
+      "<add key='Debug' value='true'/><add key='CompatibleLoggerVersion' value='2.1'/><add key='NewDefaultLogFile' value='NewDefault'/>"));
+    Assert.True(partial.ConfigLoaded.Loaded);
+    Assert.False(partial.ConfigLoaded.AllSet);
+    Assert.Equal(MessageServiceRemoteSettings.DefaultLogFilePath, partial.LogFilePath);
+    Assert.True(partial.Debug);
+    Assert.Equal(new Version(2, 1), partial.CompatibleLoggerVersion);
+    Assert.Equal("NewDefault", partial.NewDefaultLogFile);
+  }
+
+  [Fact]
+  public void TracerWithoutDebugLogsOnlyExceptions()
+  {
+    string logFile = Path.Combine(NewFolder(), "missing", "trace.log");
+    ICustomTraceLogger tracer = new CustomTraceLogger(logFile, false, "Test");
+    tracer.TraceMessage("hidden {0}", 1);
+    tracer.LogException(new InvalidOperationException("broken"), "Check failed");
+    string log = File.ReadAllText(logFile);
+    Assert.DoesNotContain("hidden", log);
+    Assert.Contains("Test: Check failed: System.InvalidOperationException: broken", log);
+  }
 }
