@@ -122,7 +122,7 @@ namespace torneTec.Common.MessageHandler
 
       BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
 #pragma warning disable
-      serverProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+      serverProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 #pragma warning restore
       SecurityIdentifier everyoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
       NTAccount everyoneAccount = (NTAccount)everyoneSid.Translate(typeof(System.Security.Principal.NTAccount));

@@ -39,7 +39,7 @@ namespace torneTec.Common.MessageHandler
           // definitely don't want to crash here!
           // But check if there are exceptions we need to catch in dbg.
           System.Diagnostics.Debug.WriteLine("Unexpected exception while handling \"unexpected service termination\": {0}",
-                                              writeException.ToString());
+                                              writeException);
         }
       }
     }

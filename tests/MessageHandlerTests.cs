@@ -86,6 +86,8 @@ public class MessageHandlerTests
     {
       Assert.True(RemotingServices.IsTransparentProxy(Connect()));
       Assert.Equal(typeof(MessageSerializer).FullName, Client<MessageSerializer>("Serializer").ToString());
+      // the service takes no object reference from a client
+      Assert.Throws<System.Security.SecurityException>(() => Client<MessageService>("MessageService").Equals(Connect()));
     }
     finally
     {
