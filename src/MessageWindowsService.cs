@@ -66,7 +66,7 @@ namespace torneTec.Common.MessageHandler
 
         // remoting of both objects
         RemotingServices.Marshal(this.serviceObject, "MessageService");
-        RemotingServices.Marshal(this.serviceObject.MessageSerializer as MessageSerializer, "Serializer");
+        RemotingServices.Marshal(this.serviceObject.MessageSerializer, "Serializer");
       }
       catch (Exception ex)
       {
