@@ -53,7 +53,7 @@ namespace torneTec.Common.MessageHandler
 
         // Concurrent logger
         string concurrentLoggerPath = Path.Combine(remoteSettings.LogFilePath, "torneTec.log");
-        if (IsConcurrentLoggerPresent(remoteSettings.CompatibleLoggerVersion))
+        if (IsIncompatibleConcurrentLoggerPresent(remoteSettings.CompatibleLoggerVersion))
         {
           tracer.TraceMessage("Incompatible logger version found. Use of new default logfile: {0}", remoteSettings.NewDefaultLogFile);
           concurrentLoggerPath = Path.Combine(remoteSettings.LogFilePath, remoteSettings.NewDefaultLogFile + ".log");
@@ -160,12 +160,12 @@ namespace torneTec.Common.MessageHandler
       }
     }
 
-    private bool IsConcurrentLoggerPresent(Version checkVersion)
+    private bool IsIncompatibleConcurrentLoggerPresent(Version checkVersion)
     {
       bool incompatible = false;
 
       Microsoft.Win32.RegistryKey registryKey = null;
-      bool loggerVersionMatched = false;
+      bool loggerVersionFound = false;
       try
       {
         // concurrent logger path will be fixed !
@@ -178,7 +178,7 @@ namespace torneTec.Common.MessageHandler
           FileInfo fileInfo = new FileInfo((string) registryKey.GetValue(keyName));
           if (fileInfo.Exists)
           {
-            loggerVersionMatched = true;
+            loggerVersionFound = true;
             FileVersionInfo concurrentLoggerVersionInfo = FileVersionInfo.GetVersionInfo(fileInfo.FullName);
 
             Version concurrentLoggerVersion = new Version(concurrentLoggerVersionInfo.FileMajorPart, concurrentLoggerVersionInfo.FileMinorPart,concurrentLoggerVersionInfo.FileBuildPart, concurrentLoggerVersionInfo.FilePrivatePart);
@@ -186,7 +186,7 @@ namespace torneTec.Common.MessageHandler
             incompatible = concurrentLoggerVersion < checkVersion;
           }
         }
-        if (loggerVersionMatched == false)
+        if (loggerVersionFound == false)
         {
           tracer.TraceMessage("No logger version installed/found");
         }
